@@ -5,7 +5,7 @@ using log4net.Config;
 using log4net.Core;
 using Xunit;
 
-// The tests share one log4net repository and the program's static exit flag.
+// The tests share one log4net repository.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace kmSqlReplicate.Tests;

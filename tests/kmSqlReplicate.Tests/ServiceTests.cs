@@ -38,6 +38,7 @@ public class ServiceTests
         }
 
         Assert.True(program.WaitForExit(TimeSpan.FromSeconds(30)));
+        // Waiting without a limit also waits for the redirected output to be read to its end.
         program.WaitForExit();
         Assert.Equal(0, program.ExitCode);
         string text = output.ToString();
