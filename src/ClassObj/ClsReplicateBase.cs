@@ -155,11 +155,14 @@ internal class ClsReplicateBase
                                 {
                                     ClsErrorReporting.ErrorEncountered(ex, string.Format("Inside901 - {0}.{1}.{2}.{3}\n\n{4}", itm.ToServer.ToString(), itm.ToDatabase.ToString(), dr["SchemaName"].ToString(), dr["TableName"].ToString(), Regex.Replace(sb.ToString(), "(\r\n|\n\r|\r|\n)", "<br />")));
                                     tblDef = string.Empty;
+                                    // A failed recreate is rolled back and its table gets no copy;
+                                    // its result row keeps empty RowsCopied, Replicated and
+                                    // Elapsed values, and the next table goes on.
+                                    if (cnDest.State == ConnectionState.Open)
+                                        new SqlCommand("If @@TranCount > 0 Rollback Transaction", cnDest).ExecuteNonQuery();
+                                    continue;
                                 }
 
-                                // The bulk copy still runs after a failed recreate; it then writes
-                                // into whatever table the target already has, or fails and is
-                                // logged as Inside905.
                                 using (SqlTransaction st = cnDest.BeginTransaction())
                                 {
                                     // KeepIdentity inserts the source identity values unchanged
@@ -262,10 +265,10 @@ internal class ClsReplicateBase
             string sValuePattern = @"([0-9.]{1,})+";
             double dblValue = 0.0;
 
-            // Only a leading unit word counts; "days" matches through "day", so the plural cases
-            // below are never reached from this pattern.
-            if (Regex.IsMatch(itm.Frequency, sEveryPattern))
-                sEvery = Regex.Match(itm.Frequency, sEveryPattern).Value.ToLower();
+            // Only a leading unit word counts, in any case; "days" matches through "day", so the
+            // plural cases below are never reached from this pattern.
+            if (Regex.IsMatch(itm.Frequency, sEveryPattern, RegexOptions.IgnoreCase))
+                sEvery = Regex.Match(itm.Frequency, sEveryPattern, RegexOptions.IgnoreCase).Value.ToLower();
 
             // The first number found anywhere in Frequency is the interval; for example "hour 2"
             // gives two hours.
@@ -307,8 +310,8 @@ internal class ClsReplicateBase
                         case "month":
                         case "months":
                             // Months are whole numbers only: "month 1.5" adds one month, and a
-                            // value under 1 adds nothing, so the loop would never end.
-                            dtNextExecution = dtNextExecution.AddMonths(Convert.ToInt32(Math.Truncate(dblValue)));
+                            // value under 1 adds one month too, so the loop always ends.
+                            dtNextExecution = dtNextExecution.AddMonths(Math.Max(1, Convert.ToInt32(Math.Truncate(dblValue))));
                             break;
                         default:
                             dtNextExecution = DateTimeOffset.Now.AddMinutes(30.0);

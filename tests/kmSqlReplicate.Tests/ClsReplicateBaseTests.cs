@@ -33,9 +33,13 @@ public class ClsReplicateBaseTests
         Assert.Empty(LogCapture.Take());
 
         // A valid frequency reaches the update of tbMain1, which fails here for want of a server
-        // and is reported.
-        Call("AdvanceToNextTime", Job("hour 2"));
-        Assert.Contains("Microsoft.Data.SqlClient", Assert.Single(LogCapture.Take()).ExceptionObject.GetType().FullName);
+        // and is reported; a unit in capitals is valid too, and a month under one must not loop
+        // for ever.
+        foreach (string frequency in new[] { "hour 2", "Hour 2", "month 0.5" })
+        {
+            Assert.True(Task.Run(() => Call("AdvanceToNextTime", Job(frequency))).Wait(TimeSpan.FromSeconds(60)), frequency);
+            Assert.Contains("Microsoft.Data.SqlClient", Assert.Single(LogCapture.Take()).ExceptionObject.GetType().FullName);
+        }
     }
 
     [Fact]
