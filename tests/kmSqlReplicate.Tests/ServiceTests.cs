@@ -29,7 +29,10 @@ public class ServiceTests
 
         try
         {
-            Assert.True(reported.Wait(TimeSpan.FromSeconds(90)), output.ToString());
+            bool wasReported = reported.Wait(TimeSpan.FromSeconds(90));
+            // The handler may still be appending on another thread, so read under its lock.
+            lock (output)
+                Assert.True(wasReported, output.ToString());
             Assert.False(program.HasExited);
         }
         finally
