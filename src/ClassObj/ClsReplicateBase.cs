@@ -2,6 +2,7 @@ namespace kmSqlReplicate.ClassObj;
 
 using Dapper;
 using kmCommonLibsCore;
+using kmSqlReplicate.DataObjClasses;
 using log4net;
 using Microsoft.Data.SqlClient;
 using Microsoft.SqlServer.Management.Common;
@@ -95,10 +96,10 @@ internal class ClsReplicateBase
                 {
                     SortedDictionary<byte, ScriptingOptions> scriptingOptionObjects = new()
                     {
-                        { 0, new ScriptingOptions() { Default = true, ScriptDrops = true, IncludeIfNotExists = true } },
-                        { 1, new ScriptingOptions() { Default = true, NoIdentities = false, ScriptDrops = false, ScriptOwner = false, NoFileGroup = false, NoIndexPartitioningSchemes = true, NoTablePartitioningSchemes = true, DriDefaults = true } },
-                        { 2, new ScriptingOptions() { Default = false, DriPrimaryKey = true, Indexes = true, ScriptOwner = false, NoFileGroup = false, NoIndexPartitioningSchemes = true, NoTablePartitioningSchemes = true, ScriptForCreateDrop = true } },
-                        { 3, new ScriptingOptions() { Default = false, Permissions = true } }
+                        { (byte)DBScriptEnums.DropObj, new ScriptingOptions() { Default = true, ScriptDrops = true, IncludeIfNotExists = true } },
+                        { (byte)DBScriptEnums.Create, new ScriptingOptions() { Default = true, NoIdentities = false, ScriptDrops = false, ScriptOwner = false, NoFileGroup = false, NoIndexPartitioningSchemes = true, NoTablePartitioningSchemes = true, DriDefaults = true } },
+                        { (byte)DBScriptEnums.Index, new ScriptingOptions() { Default = false, DriPrimaryKey = true, Indexes = true, ScriptOwner = false, NoFileGroup = false, NoIndexPartitioningSchemes = true, NoTablePartitioningSchemes = true, ScriptForCreateDrop = true } },
+                        { (byte)DBScriptEnums.Permissions, new ScriptingOptions() { Default = false, Permissions = true } }
                     };
 
                     using (SqlConnection cnFrom = new(sCn1))
@@ -138,7 +139,7 @@ internal class ClsReplicateBase
                                     if (dDest.Tables.Contains(dr["TableName"].ToString(), dr["SchemaName"].ToString()))
                                     {
                                         Table tblDest = dDest.Tables[dr["TableName"].ToString(), dr["SchemaName"].ToString()];
-                                        tblDef = string.Join("\n", tblDest.Script(scriptingOptionObjects[3]).Cast<string>().ToArray());
+                                        tblDef = string.Join("\n", tblDest.Script(scriptingOptionObjects[(byte)DBScriptEnums.Permissions]).Cast<string>().ToArray());
                                     }
 
                                     // The script is split on "GO" lines here, so the separators
