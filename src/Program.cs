@@ -50,8 +50,6 @@ namespace kmSqlReplicate
             // no service install or service control manager is involved.
             if (Debugger.IsAttached)
             {
-                bool test = true;
-
                 ClsReplicateBase replicate = new ClsReplicateBase();
                 replicate.Go();
             }
@@ -90,10 +88,9 @@ namespace kmSqlReplicate
             try
             {
                 FileVersionInfo vi = FileVersionInfo.GetVersionInfo(Filename);
-                string VersionString = "";
                 // Uses the product version parts rather than the file version parts, so the result
                 // follows the assembly's product version.
-                VersionString = string.Format("{0}.{1}.{2}.{3}", vi.ProductMajorPart, vi.ProductMinorPart, vi.ProductBuildPart, vi.ProductPrivatePart);
+                string VersionString = string.Format("{0}.{1}.{2}.{3}", vi.ProductMajorPart, vi.ProductMinorPart, vi.ProductBuildPart, vi.ProductPrivatePart);
                 return new Version(VersionString);
             }
             catch (Exception ex)
@@ -155,7 +152,6 @@ namespace kmSqlReplicate
                     }
                 };
 
-            StringCollection sc = new StringCollection();
             StringBuilder str = new StringBuilder();
 
             using (SqlConnection cnt = new SqlConnection(string.Format("Server={0};Database={1};Integrated Security=SSPI;TrustServerCertificate=True;", "dbhost.example", "MyCarHQ")))
@@ -168,7 +164,6 @@ namespace kmSqlReplicate
 
                 foreach (KeyValuePair<byte, ScriptingOptions> KeyPair in collections)
                 {
-                    bool IsPermission = true;
                     str.Append(string.Join("\n", tb.Script(KeyPair.Value).Cast<string>().ToArray()));
                     str.AppendLine("\nGO\n");
                 }
