@@ -174,8 +174,8 @@ namespace kmSqlReplicate
                 Console.ReadLine();
 
 
-                Scripter sc1 = new Scripter(sqlserver);
-                sc1.Options = collections[(byte)DBScriptEnums.Create];
+                Scripter scripter = new Scripter(sqlserver);
+                scripter.Options = collections[(byte)DBScriptEnums.Create];
                 DependencyWalker dw = new DependencyWalker(sqlserver);
                 // Passing true discovers the objects that depend on this table (parents), not the
                 // objects it depends on.
@@ -188,7 +188,7 @@ namespace kmSqlReplicate
                     // objects are skipped.
                     if (dep.Urn.Type != "Table")
                         continue;
-                    foreach (string st in sc1.Script(new Urn[] { dep.Urn }))
+                    foreach (string st in scripter.Script(new Urn[] { dep.Urn }))
                         Console.WriteLine(st);
                 }
             }

@@ -67,26 +67,26 @@ internal class ClsReplicateBase
                 // tables matched for this one.
                 dtResults.Clear();
 
-                string sCn1 = $"Server={itm.FromServer.ToString()};Database={itm.FromDatabase.ToString()};Integrated Security=SSPI;TrustServerCertificate=True;";
+                string sCnFrom = $"Server={itm.FromServer.ToString()};Database={itm.FromDatabase.ToString()};Integrated Security=SSPI;TrustServerCertificate=True;";
 
                 //list of Tables to Check...
-                string sSql1 = "Select *, Schema_Name(Schema_ID) + '.' + [name] [TableAndSchemaName], @@SERVERNAME [ServerName], DB_Name() [DatabaseName], Schema_Name(Schema_ID) [SchemaName], [name] [TableName] From sys.Tables Where [type_desc]='USER_TABLE'";
-                using (SqlConnection cnList = new(sCn1))
+                string sSqlTables = "Select *, Schema_Name(Schema_ID) + '.' + [name] [TableAndSchemaName], @@SERVERNAME [ServerName], DB_Name() [DatabaseName], Schema_Name(Schema_ID) [SchemaName], [name] [TableName] From sys.Tables Where [type_desc]='USER_TABLE'";
+                using (SqlConnection cnList = new(sCnFrom))
                 {
-                    List<dynamic> itms1 = [.. cnList.Query(sSql1)];
+                    List<dynamic> sourceTables = [.. cnList.Query(sSqlTables)];
 
-                    foreach (dynamic itm1 in itms1)
+                    foreach (dynamic sourceTable in sourceTables)
                     {
                         // FromTable is used as a regular expression against "schema.table", not as
                         // an exact name; for example "^dbo\." takes every table in the dbo schema.
-                        if (Regex.IsMatch(itm1.TableAndSchemaName, itm.FromTable, RegexOptions.IgnoreCase))
+                        if (Regex.IsMatch(sourceTable.TableAndSchemaName, itm.FromTable, RegexOptions.IgnoreCase))
                         {
                             DataRow dr = dtResults.NewRow();
                             dr["repMasterID"] = Convert.ToInt64(itm.repMasterID);
-                            dr["ServerName"] = itm1.ServerName.ToString();
-                            dr["DatabaseName"] = itm1.DatabaseName.ToString();
-                            dr["SchemaName"] = itm1.SchemaName.ToString();
-                            dr["TableName"] = itm1.TableName.ToString();
+                            dr["ServerName"] = sourceTable.ServerName.ToString();
+                            dr["DatabaseName"] = sourceTable.DatabaseName.ToString();
+                            dr["SchemaName"] = sourceTable.SchemaName.ToString();
+                            dr["TableName"] = sourceTable.TableName.ToString();
                             dtResults.Rows.Add(dr);
                         }
                     }
@@ -102,7 +102,7 @@ internal class ClsReplicateBase
                         { (byte)DBScriptEnums.Permissions, new ScriptingOptions() { Default = false, Permissions = true } }
                     };
 
-                    using (SqlConnection cnFrom = new(sCn1))
+                    using (SqlConnection cnFrom = new(sCnFrom))
                     {
                         cnFrom.Open();
                         Server s = new(new ServerConnection(cnFrom));
@@ -125,8 +125,8 @@ internal class ClsReplicateBase
                             }
                             dr["Sql"] = sb.ToString();
 
-                            string sCn2 = $"Server={itm.ToServer.ToString()};Database={itm.ToDatabase.ToString()};Integrated Security=SSPI;TrustServerCertificate=True;";
-                            using (SqlConnection cnDest = new(sCn2))
+                            string sCnDest = $"Server={itm.ToServer.ToString()};Database={itm.ToDatabase.ToString()};Integrated Security=SSPI;TrustServerCertificate=True;";
+                            using (SqlConnection cnDest = new(sCnDest))
                             {
                                 string tblDef = string.Empty;
                                 try
